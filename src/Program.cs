@@ -1,0 +1,171 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+using System.IO;
+using WatermarkAdd.Properties;
+using System;
+using System.Collections.Generic;
+
+namespace WatermarkAdd
+{
+    class Program
+    {
+        private static Bitmap ConvertBitmapToGrayscale(Bitmap bmp)
+        {
+            var rect = new Rectangle(0, 0, bmp.Width, bmp.Height);
+            BitmapData bmpData = bmp.LockBits(rect, ImageLockMode.ReadWrite, bmp.PixelFormat);
+            var ptr = bmpData.Scan0;
+            // Stride is negative for bottom-up bitmaps, so its absolute value is used to size the
+            // buffer.
+            int bytes = Math.Abs(bmpData.Stride) * bmp.Height;
+            var rgbValues = new byte[bytes];
+            Marshal.Copy(ptr, rgbValues, 0, bytes);
+            // Steps three bytes at a time; the i + 2 bound stops before a partial triple at the
+            // end of the buffer.
+            for (int i = 0; i + 2 < rgbValues.Length; i += 3)
+            {
+                byte gray = (byte)(rgbValues[i] * .30 + rgbValues[i + 1] * .59 + rgbValues[i + 2] * .11);
+                rgbValues[i] = rgbValues[i + 1] = rgbValues[i + 2] = gray;
+            }
+            Marshal.Copy(rgbValues, 0, ptr, bytes);
+            bmp.UnlockBits(bmpData);
+            // The bitmap is modified in place, and the same instance is returned.
+            return bmp;
+        }
+        private static ImageCodecInfo GetEncoder(ImageFormat format)
+        {
+
+            foreach (var codec in ImageCodecInfo.GetImageEncoders())
+            {
+                if (codec.FormatID == format.Guid)
+                {
+                    return codec;
+                }
+            }
+
+            return null;
+        }
+        public static void SaveToJPG(Bitmap bmp1, string path)
+        {
+
+            var jgpEncoder = GetEncoder(ImageFormat.Jpeg);
+
+            var myEncoder = Encoder.Quality;
+            var myEncoderParameters = new EncoderParameters(1);
+            // JPEG quality 25 on the 0–100 scale.
+            var myEncoderParameter = new EncoderParameter(myEncoder, 25L);
+            myEncoderParameters.Param[0] = myEncoderParameter;
+
+            if (Settings.Default.grayScaleColor)
+            {
+                bmp1 = ConvertBitmapToGrayscale(bmp1);
+            }
+
+            bmp1.Save(path, jgpEncoder, myEncoderParameters);
+        }
+        public static Bitmap ConvertToBitmap(string fileName)
+        {
+            var bitmap = new Bitmap(fileName);
+            return bitmap;
+        }
+        public static Bitmap WatermarkImage(Bitmap image, Bitmap watermark)
+        {
+            using (Graphics imageGraphics = Graphics.FromImage(image))
+            {
+                // Matches the watermark's DPI to the target so both use the same physical scale.
+                watermark.SetResolution(imageGraphics.DpiX, imageGraphics.DpiY);
+
+                // Centred, then shifted by the configured offset; a 1000-wide image and a 400-wide
+                // watermark give x = 300 plus the offset. A watermark larger than the image gives
+                // a negative position.
+                var x = (image.Width - watermark.Width) / 2 + Settings.Default.waterMarkPosX;
+                var y = (image.Height - watermark.Height) / 2 + Settings.Default.waterMarkPosY;
+
+                imageGraphics.DrawImage(watermark, x, y, watermark.Width, watermark.Height);
+            }
+            return image;
+        }
+        private static void DeleteFile(string file)
+        {
+            var destination = "c:/SCANPSP/DELETED/" + Path.GetFileName(file);
+
+            // File.Move throws if the destination exists, so an archived file with the same name
+            // is replaced.
+            if (File.Exists(destination))
+            {
+                File.Delete(destination);
+            }
+
+            File.Move(file, destination);
+        }
+        static void Main(string[] args)
+        {
+            var files = new List<string>();
+            var wtmrk = new Bitmap("c:/SCANPSP/watermark.png");
+            var images = new List<Bitmap>();
+
+            foreach (var file in Directory.GetFiles("c:/SCANPSP/"))
+            {
+                // This is a substring match, so any name containing ".txt" is skipped.
+                if (file.ToLower().Contains("watermark.png") || file.ToLower().Contains(".txt"))
+                {
+                    continue;
+                }
+
+                if (file.ToUpper().Contains(".JPG"))
+                {
+                    try
+                    {
+                        images.Add(ConvertToBitmap(file));
+                        files.Add(file);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("Не удалось открыть и сконвертировать JPG - " + file + " ошибка: " + e.Message);
+                    }
+                    continue;
+                }
+                
+                if (file.ToUpper().Contains(".PNG"))
+                {
+                    try
+                    {
+                        images.Add(new Bitmap(file));
+                        files.Add(file);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("Не удалось открыть PNG - " + file + " ошибка: " + e.Message);
+                    }
+                    continue;
+                }
+                
+                Console.WriteLine("Неизвестный тип файла - " + file);
+            }
+
+            var i = 0;
+            foreach (var image in images)
+            {
+                i++;
+                var waterMarked = WatermarkImage(image, wtmrk);
+
+                // Timestamp to the second plus a three-digit counter (1 becomes "001") keeps names
+                // distinct for images saved within the same second.
+                var newFile = DateTime.Now.ToString("yyyy.MM.dd HH.mm.ss - ") + i.ToString("D3") + " Копия Паспорта.jpg";
+
+                SaveToJPG(waterMarked, @"C:/SCANPSP/MAKED/" + newFile);
+
+                // Disposing each Bitmap releases the lock GDI+ keeps on its source file, so the
+                // originals can be moved later.
+                image.Dispose();
+            }
+
+            // Originals are moved only after every image has been saved and disposed; moving one
+            // while its Bitmap is still open would fail.
+            foreach (var file in files)
+            {
+                DeleteFile(file);
+            }
+        }
+    }
+}
