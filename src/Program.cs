@@ -20,11 +20,13 @@ namespace WatermarkAdd
             int bytes = Math.Abs(bmpData.Stride) * bmp.Height;
             var rgbValues = new byte[bytes];
             Marshal.Copy(ptr, rgbValues, 0, bytes);
-            // Steps three bytes at a time; the i + 2 bound stops before a partial triple at the
-            // end of the buffer.
-            for (int i = 0; i + 2 < rgbValues.Length; i += 3)
+            // Goes row by row by Stride and pixel by pixel by the format's bytes per pixel, skipping
+            // the row padding; GDI+ keeps a pixel as B, G, R, and an alpha byte after them is left alone.
+            int pixelSize = Image.GetPixelFormatSize(bmp.PixelFormat) / 8;
+            for (int row = 0; row < bmp.Height; row++)
+            for (int i = row * Math.Abs(bmpData.Stride); i < row * Math.Abs(bmpData.Stride) + bmp.Width * pixelSize; i += pixelSize)
             {
-                byte gray = (byte)(rgbValues[i] * .30 + rgbValues[i + 1] * .59 + rgbValues[i + 2] * .11);
+                byte gray = (byte)(rgbValues[i + 2] * .30 + rgbValues[i + 1] * .59 + rgbValues[i] * .11);
                 rgbValues[i] = rgbValues[i + 1] = rgbValues[i + 2] = gray;
             }
             Marshal.Copy(rgbValues, 0, ptr, bytes);
