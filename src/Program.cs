@@ -72,6 +72,9 @@ namespace WatermarkAdd
         }
         public static Bitmap WatermarkImage(Bitmap image, Bitmap watermark)
         {
+            // Graphics can't be made on a palette-indexed image, such as an 8-bit PNG, so it is drawn
+            // on a 32-bit copy; the caller still disposes the original.
+            if ((image.PixelFormat & PixelFormat.Indexed) != 0) image = new Bitmap(image);
             using (Graphics imageGraphics = Graphics.FromImage(image))
             {
                 // Matches the watermark's DPI to the target so both use the same physical scale.

@@ -34,13 +34,15 @@ namespace WatermarkAdd.Tests
             return Process.Start(info);
         }
 
-        // A PNG is drawn with alpha (4 bytes a pixel), a JPG with 3.
-        private void Draw(string name, int width, int height, Color color)
+        // A PNG is drawn with alpha (4 bytes a pixel), a JPG with 3; the given format, such as a palette, overrides.
+        private void Draw(string name, int width, int height, Color color, PixelFormat? format = null)
         {
             var png = name.EndsWith(".png");
-            using (var bitmap = new Bitmap(width, height, png ? PixelFormat.Format32bppArgb : PixelFormat.Format24bppRgb))
+            using (var bitmap = new Bitmap(width, height, format ?? (png ? PixelFormat.Format32bppArgb : PixelFormat.Format24bppRgb)))
             {
-                using (var graphics = Graphics.FromImage(bitmap)) graphics.Clear(color);
+                var palette = bitmap.Palette;
+                if (palette.Entries.Length > 0) { palette.Entries[0] = color; bitmap.Palette = palette; } // each pixel is entry 0
+                else using (var graphics = Graphics.FromImage(bitmap)) graphics.Clear(color);
                 bitmap.Save(Scans + name, png ? ImageFormat.Png : ImageFormat.Jpeg);
             }
         }
@@ -79,11 +81,12 @@ namespace WatermarkAdd.Tests
         {
             Draw("scan1.jpg", 120, 80, Color.White);
             Draw("scan2.png", 120, 80, Color.White);
+            Draw("scan3.png", 120, 80, Color.White, PixelFormat.Format8bppIndexed);
 
             Run();
 
-            var files = Results(2);
-            for (int i = 0; i < 2; i++)
+            var files = Results(3);
+            for (int i = 0; i < 3; i++)
             {
                 Assert.Matches(@"/\d{4}\.\d\d\.\d\d \d\d\.\d\d\.\d\d - 00" + (i + 1) + @" Копия Паспорта\.jpg$", files[i]);
                 var result = new Bitmap(files[i]);
