@@ -47,10 +47,10 @@ namespace WatermarkAdd
 
             return null;
         }
-        public static void SaveToJPG(Bitmap bmp1, string path)
+        public static void SaveToJPG(Bitmap bmp, string path)
         {
 
-            var jgpEncoder = GetEncoder(ImageFormat.Jpeg);
+            var jpegEncoder = GetEncoder(ImageFormat.Jpeg);
 
             var myEncoder = Encoder.Quality;
             var myEncoderParameters = new EncoderParameters(1);
@@ -60,10 +60,10 @@ namespace WatermarkAdd
 
             if (Settings.Default.grayScaleColor)
             {
-                bmp1 = ConvertBitmapToGrayscale(bmp1);
+                bmp = ConvertBitmapToGrayscale(bmp);
             }
 
-            bmp1.Save(path, jgpEncoder, myEncoderParameters);
+            bmp.Save(path, jpegEncoder, myEncoderParameters);
         }
         public static Bitmap ConvertToBitmap(string fileName)
         {
@@ -106,7 +106,7 @@ namespace WatermarkAdd
         static void Main(string[] args)
         {
             var files = new List<string>();
-            var wtmrk = new Bitmap("c:/SCANPSP/watermark.png");
+            var watermark = new Bitmap("c:/SCANPSP/watermark.png");
             var images = new List<Bitmap>();
 
             foreach (var file in Directory.GetFiles("c:/SCANPSP/"))
@@ -152,7 +152,7 @@ namespace WatermarkAdd
             foreach (var image in images)
             {
                 i++;
-                var waterMarked = WatermarkImage(image, wtmrk);
+                var waterMarked = WatermarkImage(image, watermark);
 
                 // Timestamp to the second plus a three-digit counter (1 becomes "001") keeps names
                 // distinct for images saved within the same second.
