@@ -52,11 +52,9 @@ namespace WatermarkAdd
 
             var jpegEncoder = GetEncoder(ImageFormat.Jpeg);
 
-            var myEncoder = Encoder.Quality;
             var myEncoderParameters = new EncoderParameters(1);
             // JPEG quality 25 on the 0–100 scale.
-            var myEncoderParameter = new EncoderParameter(myEncoder, 25L);
-            myEncoderParameters.Param[0] = myEncoderParameter;
+            myEncoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, 25L);
 
             if (Settings.Default.grayScaleColor)
             {
@@ -67,8 +65,7 @@ namespace WatermarkAdd
         }
         public static Bitmap ConvertToBitmap(string fileName)
         {
-            var bitmap = new Bitmap(fileName);
-            return bitmap;
+            return new Bitmap(fileName);
         }
         public static Bitmap WatermarkImage(Bitmap image, Bitmap watermark)
         {
